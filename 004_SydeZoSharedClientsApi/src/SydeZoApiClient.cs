@@ -17,7 +17,7 @@ public class SydeZoApiClient : AuthClient
 
     internal SydeZoApiClient(ITestHost testHost, string? bearerToken = null) : base(testHost, bearerToken) { }
 
-    protected override Uri DefaultBaseUri => new("https://api.vendor.example/");
+    protected override Uri DefaultBaseUri => new(Environment.GetEnvironmentVariable("SYDEZO_API_URL") ?? "https://api.vendor.example/");
 
     /// <summary>
     /// Sends no bearer auth. Only the enhance calls require a token.

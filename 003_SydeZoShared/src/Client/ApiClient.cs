@@ -1,5 +1,6 @@
 using System.Net.Http.Headers;
 
+using SydeZo.Shared.Http;
 using SydeZo.Shared.Models;
 using SydeZo.Shared.Serialization;
 using SydeZo.Shared.TestHost;
@@ -16,7 +17,7 @@ public abstract class ApiClient
     private const int MaxConcurrentConnections = 10;
 
     public ApiClient(string? bearerToken = null)
-        : this(null, bearerToken)
+        : this((Uri?)null, bearerToken)
     { }
 
     /// <summary>

@@ -1,6 +1,5 @@
 using System.Net.Http;
 using System.Threading.Tasks;
-using SydeZo.Shared.Homeserver;
 using SydeZo.Shared.Models;
 using SydeZo.Shared.TestHost;
 
@@ -34,7 +33,7 @@ namespace SydeZo.Shared.Client
             // The current token authorizes this call and is marked required, because the service
             // derives the narrower token from the caller's own permissions.
             return BuildRequest(HttpMethod.Post)
-                .AddBearerAuth(BearerToken, senderAuthRequired: true)
+                .AddBearerAuth(BearerToken, required: true)
                 .AddPath("auth", "restrict")
                 .AddContent(request)
                 .SendAsync<CreateRestrictedTokenResult>();

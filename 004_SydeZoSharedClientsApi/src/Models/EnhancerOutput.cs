@@ -1,0 +1,6 @@
+namespace SydeZo.Shared.Clients.Api.Models;
+
+public enum EnhancerOutput
+{
+    Soft
+}
