@@ -77,9 +77,9 @@ namespace SydeZo.Mobile.Services
             {
                 new StateTransition<WhiteboardSessionState>(WhiteboardSessionState.Paused, WhiteboardSessionState.Active, TransitionActiveAsync),
                 new StateTransition<WhiteboardSessionState>(WhiteboardSessionState.Active, WhiteboardSessionState.Paused, TransitionPausedAsync),
-                new StateTransition<WhiteboardSessionState>(WhiteboardSessionState.Paused, WhiteboardSessionState.Closed, TransitionClosedAsync, force: true),
-                new StateTransition<WhiteboardSessionState>(WhiteboardSessionState.Active, WhiteboardSessionState.Closed, TransitionClosedAsync, force: true),
-                new StateTransition<WhiteboardSessionState>(WhiteboardSessionState.Closed, WhiteboardSessionState.Closed, TransitionClosedAsync, force: true),
+                new StateTransition<WhiteboardSessionState>(WhiteboardSessionState.Paused, WhiteboardSessionState.Closed, TransitionClosedAsync, allowStartingFromTransition: true),
+                new StateTransition<WhiteboardSessionState>(WhiteboardSessionState.Active, WhiteboardSessionState.Closed, TransitionClosedAsync, allowStartingFromTransition: true),
+                new StateTransition<WhiteboardSessionState>(WhiteboardSessionState.Closed, WhiteboardSessionState.Closed, TransitionClosedAsync, allowStartingFromTransition: true),
             });
 
 
@@ -197,16 +197,17 @@ namespace SydeZo.Mobile.Services
         }
 
         /// <summary>
-        /// Fire-and-forget; the wait returns once the camera is open. If opening fails, this wait
-        /// never returns, because the failure path only sets WorkerThreadsStopped.
+        /// Fire-and-forget; the wait returns once the camera is open, or once the worker has stopped
+        /// when opening fails.
         /// </summary>
         private async Task TransitionActiveAsync(CancellationToken cancellationToken)
         {
             // Start all worker threads.
+            WorkerThreadsStopped.Reset();
             _ = Task.Run(WorkerThreadAsync);
 
-            // Wait until all worker threads have been setup.
-            await WorkerThreadsRunning.WaitAsync(CancellationToken.None);
+            // Wait until all worker threads have been setup, or have stopped on a failure.
+            await Task.WhenAny(WorkerThreadsRunning.WaitAsync(CancellationToken.None), WorkerThreadsStopped.WaitAsync(CancellationToken.None));
         }
 
         private async Task TransitionClosedAsync(CancellationToken cancellationToken)

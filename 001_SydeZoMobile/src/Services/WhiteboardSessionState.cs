@@ -1,0 +1,10 @@
+namespace SydeZo.Mobile.Services
+{
+    public enum WhiteboardSessionState
+    {
+        None,
+        Paused,
+        Active,
+        Closed,
+    }
+}
