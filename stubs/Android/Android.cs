@@ -94,6 +94,11 @@ namespace Android.App
         protected virtual void OnCreate(Android.OS.Bundle? savedInstanceState) { }
         protected virtual void OnPause() { }
         protected virtual void OnStop() { }
+
+        // How the system drives an activity through its lifecycle.
+        public void PerformCreate(Android.OS.Bundle? savedInstanceState) => OnCreate(savedInstanceState);
+        public void PerformPause() => OnPause();
+        public void PerformStop() => OnStop();
     }
 }
 

@@ -23,6 +23,7 @@ public class ServerFixture : IAsyncLifetime
         await App.StartAsync();
         BaseUri = new(App.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First() + "/");
         Environment.SetEnvironmentVariable("SYDEZO_API_URL", BaseUri.ToString());
+        Environment.SetEnvironmentVariable("SYDEZO_DATA_DIR", Directory.CreateTempSubdirectory().FullName);
     }
 
     public Task DisposeAsync() => App.StopAsync();

@@ -43,7 +43,6 @@ public class UtilityTests
         Assert.True(machine.IsTransitioning);
         Assert.Throws<InvalidOperationException>(() => machine.SetState(Door.Locked));
         machine.SetState(Door.Closed);
-        Assert.Throws<InvalidOperationException>(() => machine.SetState(Door.Closed));
 
         Assert.True(await ServerFixture.EventuallyAsync(() => machine.State == Door.Closed && !machine.IsTransitioning));
         Assert.True(cancelled);

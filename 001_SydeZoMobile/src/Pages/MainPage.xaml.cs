@@ -150,9 +150,9 @@ public partial class MainPage : ContentPage
         // If we are running on a background thread, push this back to the main thread UI thread
         MainThread.BeginInvokeOnMainThread(() =>
         {
-            // The session hasn't started or was closed, either as the result of the user stopping it or when it failed,
+            // The session hasn't started, is paused or was closed, either as the result of the user stopping it or when it failed,
             // and we're not in the middle of a transition to a new state, so reset back
-            if ((state == WhiteboardSessionState.Closed || state == WhiteboardSessionState.None) && !isTransitioning)
+            if ((state == WhiteboardSessionState.Closed || state == WhiteboardSessionState.None || state == WhiteboardSessionState.Paused) && !isTransitioning)
             {
                 UpdateControlStates(false);
             }
