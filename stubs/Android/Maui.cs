@@ -143,7 +143,7 @@ namespace Microsoft.Maui
 
     internal class FilePreferences : IPreferences
     {
-        private static readonly string Folder = Environment.GetEnvironmentVariable("SYDEZO_DATA_DIR")
+        private static string Folder => Environment.GetEnvironmentVariable("SYDEZO_DATA_DIR")
             ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SydeZo");
 
         private static string FileOf(string? sharedName) => Path.Combine(Folder, $"{sharedName ?? "preferences"}.json");

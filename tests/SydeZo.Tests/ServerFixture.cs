@@ -23,7 +23,6 @@ public class ServerFixture : IAsyncLifetime
         await App.StartAsync();
         BaseUri = new(App.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First() + "/");
         Environment.SetEnvironmentVariable("SYDEZO_API_URL", BaseUri.ToString());
-        Environment.SetEnvironmentVariable("SYDEZO_DATA_DIR", Directory.CreateTempSubdirectory().FullName);
     }
 
     public Task DisposeAsync() => App.StopAsync();
@@ -33,13 +32,16 @@ public class ServerFixture : IAsyncLifetime
     /// <summary>
     /// Waits until the condition holds, for at most the given time.
     /// </summary>
-    public static async Task<bool> EventuallyAsync(Func<bool> condition, int milliseconds = 10_000)
+    public static Task<bool> EventuallyAsync(Func<bool> condition, int milliseconds = 10_000)
+        => EventuallyAsync(() => Task.FromResult(condition()), milliseconds);
+
+    public static async Task<bool> EventuallyAsync(Func<Task<bool>> condition, int milliseconds = 10_000)
     {
-        for (var waited = 0; !condition(); waited += 20) {
+        for (var waited = 0; !await condition(); waited += 50) {
             if (waited > milliseconds) {
                 return false;
             }
-            await Task.Delay(20);
+            await Task.Delay(50);
         }
         return true;
     }
