@@ -148,12 +148,12 @@ namespace Microsoft.Maui
 
         private static string FileOf(string? sharedName) => Path.Combine(Folder, $"{sharedName ?? "preferences"}.json");
 
-        private static Dictionary<string, string> Load(string? sharedName)
+        private static Dictionary<string, JsonElement> Load(string? sharedName)
             => File.Exists(FileOf(sharedName))
-                ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(FileOf(sharedName)))!
+                ? JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(FileOf(sharedName)))!
                 : new();
 
-        private static void Save(string? sharedName, Dictionary<string, string> values)
+        private static void Save(string? sharedName, Dictionary<string, JsonElement> values)
         {
             Directory.CreateDirectory(Folder);
             File.WriteAllText(FileOf(sharedName), JsonSerializer.Serialize(values));
@@ -186,7 +186,7 @@ namespace Microsoft.Maui
         {
             lock (this) {
                 var values = Load(sharedName);
-                values[key] = JsonSerializer.Serialize(value);
+                values[key] = JsonSerializer.SerializeToElement(value);
                 Save(sharedName, values);
             }
         }
@@ -194,7 +194,7 @@ namespace Microsoft.Maui
         public T Get<T>(string key, T defaultValue, string? sharedName = null)
         {
             lock (this) {
-                return Load(sharedName).TryGetValue(key, out string? value) ? JsonSerializer.Deserialize<T>(value)! : defaultValue;
+                return Load(sharedName).TryGetValue(key, out JsonElement value) ? value.Deserialize<T>()! : defaultValue;
             }
         }
     }

@@ -135,7 +135,9 @@ public class Phone
     /// The home button: the activity is paused, then stopped.
     /// </summary>
     public Task HomeAsync() => OnMainAsync(() => {
+        Output.WriteLine("-- home: the activity is paused");
         Activity.PerformPause();
+        Output.WriteLine("-- home: the activity is stopped");
         Activity.PerformStop();
         return true;
     });

@@ -7,6 +7,9 @@ Console.WriteLine("Commands: tap <button>, toggle <switch's label>, pick <item>,
 using var refresh = new Timer(_ => phone.RefreshAsync().Wait(), null, 0, 200);
 
 while (Console.ReadLine() is string line) {
+    if (line.Trim() == "") {
+        continue;
+    }
     var command = line.Trim().Split(' ', 2);
     var argument = command.Length > 1 ? command[1].Trim() : "";
     var done = command[0] switch {
