@@ -15,9 +15,6 @@ namespace Android.Graphics
 
         internal Bitmap(SKBitmap pixels) => Pixels = pixels;
 
-        public int Width => Pixels.Width;
-        public int Height => Pixels.Height;
-
         public enum CompressFormat { Jpeg }
 
         public static Bitmap CreateScaledBitmap(Bitmap source, int width, int height, bool filter)
@@ -206,7 +203,7 @@ namespace Android.Hardware.Camera2
             string scene = SceneOf(cameraId);
             handler.Post(() => {
                 SKBitmap? view = File.Exists(scene) ? SKBitmap.Decode(scene) : null;
-                CameraDevice device = new(cameraId, view, handler);
+                CameraDevice device = new(view);
                 if (view == null) {
                     callback.OnError(device, CameraError.CameraDevice);
                 }
@@ -220,11 +217,8 @@ namespace Android.Hardware.Camera2
     public class CameraDevice : Java.Lang.Object
     {
         private readonly SKBitmap? View;
-        private readonly Handler DeviceHandler;
 
-        internal CameraDevice(string id, SKBitmap? view, Handler handler) => (Id, View, DeviceHandler) = (id, view, handler);
-
-        public string Id { get; }
+        internal CameraDevice(SKBitmap? view) => View = view;
 
         internal bool IsClosed { get; private set; }
 

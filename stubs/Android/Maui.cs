@@ -23,8 +23,6 @@ namespace Microsoft.Maui
     {
         protected MauiApplication(IntPtr handle, JniHandleOwnership ownership) : base(handle, ownership) { }
 
-        public static MauiApplication Current { get; private set; } = null!;
-
         public IServiceProvider Services { get; protected set; } = null!;
 
         public IApplication Application { get; protected set; } = null!;
@@ -34,7 +32,6 @@ namespace Microsoft.Maui
         public override void OnCreate()
         {
             PlatformServices.Install(GetType().Assembly);
-            Current = this;
             IPlatformApplication.Current = this;
             Services = CreateMauiApp().Services;
             Application = Services.GetRequiredService<IApplication>();
