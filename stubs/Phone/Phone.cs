@@ -128,13 +128,23 @@ public class Phone
         return picker != null;
     });
 
+    /// <summary>
+    /// Android's back button: pops the page on top, unless it is the main page.
+    /// </summary>
     public async Task<bool> BackAsync()
-        => await OnMainAsync(() => Navigation.Navigation.NavigationStack.Count > 1 ? Navigation.PopAsync() : null) is Task pop && await pop.ContinueWith(_ => true);
+    {
+        var pop = await OnMainAsync(() => Navigation.Navigation.NavigationStack.Count > 1 ? Navigation.PopAsync() : null);
+        if (pop == null) {
+            return false;
+        }
+        await pop;
+        return true;
+    }
 
     /// <summary>
     /// The home button: the activity is paused, then stopped.
     /// </summary>
-    public Task HomeAsync() => OnMainAsync(() => {
+    public Task<bool> HomeAsync() => OnMainAsync(() => {
         Output.WriteLine("-- home: the activity is paused");
         Activity.PerformPause();
         Output.WriteLine("-- home: the activity is stopped");

@@ -17,7 +17,7 @@ while (Console.ReadLine() is string line) {
         "toggle" => await phone.ToggleAsync(argument),
         "pick" => await phone.PickAsync(argument),
         "back" => await phone.BackAsync(),
-        "home" => await phone.HomeAsync().ContinueWith(_ => true),
+        "home" => await phone.HomeAsync(),
         "quit" => null,
         _ => (bool?)false
     };
