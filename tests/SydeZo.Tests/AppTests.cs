@@ -1,3 +1,4 @@
+using System.Reflection;
 using SydeZo.Mobile.Pages;
 using SydeZo.Mobile.Services;
 using SydeZo.Shared.Clients.Api;
@@ -142,6 +143,16 @@ public class AppTests(ServerFixture server)
         server.State.SetActivity(viewer.Bucket, $"viewer:{viewerId}", DateTime.UtcNow.AddMinutes(-1.1));
         Assert.True(await phone.ShowsAsync("== ConnectionInfoPage =="));
         await phone.HomeAsync();
+
+        // A code that isn't nine characters long is shown as it is.
+        var page = await phone.OnMainAsync(() => new ConnectionInfoPage(DispatchProxy.Create<IWhiteboardSession, ShortCodeSession>()));
+        Assert.Contains(((IVisualTreeElement)page).GetVisualTreeDescendants().OfType<Label>(), l => l.Text == "12345");
+    }
+
+    public class ShortCodeSession : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? method, object?[]? args)
+            => new SydeZo.Shared.Clients.Api.Models.ViewerConnectInfo { Url = "http://127.0.0.1/view", Code = "12345" };
     }
 
     [Fact]
@@ -169,6 +180,15 @@ public class AppTests(ServerFixture server)
         Assert.Equal(code, await phone.ShareAsync("Resume Sharing"));
         Assert.Equal(WhiteboardSessionState.Active, phone.Service().Session!.State);
         await phone.HomeAsync();
+
+        // A resume whose camera won't open ends in one error, shown by the one preview page left.
+        phone = await AppDriver.StartAsync(null, $"SYDEZO_CAMERA_DIR={Scenes.Folder(("0-rear", 320, 240))}");
+        await phone.ShareAsync();
+        await phone.TapAsync("Stop Sharing", "[Resume Sharing]\n");
+        File.WriteAllBytes(Path.Combine(Environment.GetEnvironmentVariable("SYDEZO_CAMERA_DIR")!, "0-rear.jpg"), new byte[] { 1, 2, 3 });
+        await phone.TapAsync("Resume Sharing", "[Share a Whiteboard]\n");
+
+        Assert.Equal("Error: Failed to open camera: Camera Error: CameraDevice", Assert.Single(phone.Alerts));
     }
 
     [Fact]

@@ -26,6 +26,19 @@ public class SessionTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task AFrameThatFailsClosesTheSessionWithItsError()
+    {
+        var service = (await AppDriver.StartAsync()).Service();
+        var session = await service.StartSessionAsync();
+
+        session.OnFrame += (_, _) => throw new IOException("No space left on device");
+        server.State.SetActivity(server.State.FindBucketByCode(session.Viewer.Code)!, "viewer:test", DateTime.UtcNow);
+
+        Assert.True(await ServerFixture.EventuallyAsync(() => service.Session == null));
+        Assert.Equal("No space left on device", session.FatalError?.Message);
+    }
+
+    [Fact]
     public async Task StartEndsWithNoCameraTheCamerasErrorOrSessionInProgress()
     {
         var service = (await AppDriver.StartAsync(null, $"SYDEZO_CAMERA_DIR={Scenes.Folder()}")).Service();

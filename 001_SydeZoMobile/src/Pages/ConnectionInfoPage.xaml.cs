@@ -19,9 +19,9 @@ public partial class ConnectionInfoPage : ContentPage
 
         var code = viewer.Code;
 
-        // The code is shown in three groups of three characters, so it must hold at least nine
-        // characters or the range slicing throws.
-        CodeLbl.Text = $"{code[0..3]}-{code[3..6]}-{code[6..9]}";
+        // A nine-character code is shown in three groups of three characters; any other code is
+        // shown as it is.
+        CodeLbl.Text = code.Length == 9 ? $"{code[0..3]}-{code[3..6]}-{code[6..9]}" : code;
     }
 
     private void OnStopClicked(object sender, EventArgs e)

@@ -52,6 +52,15 @@ public partial class PreviewPage : ContentPage
             // The page was left while sharing was still active; pause the session.
             Session.TryPause();
         }
+
+        // A removed page is never shown again, since resuming makes a new one, so it stops
+        // following the session.
+        if (!Navigation.NavigationStack.Contains(this))
+        {
+            Session.OnStateChange -= Session_OnStateChange;
+            Session.OnFrame -= Session_OnFrame;
+            Session.OnViewerCountChange -= Session_OnViewerCountChange;
+        }
     }
 
     void OnStopClicked(object? sender, EventArgs e)

@@ -243,7 +243,8 @@ namespace SydeZo.Mobile.Services
                     orientation.Start(SensorSpeed.Game);
                 }
 
-                var session = await Camera.OpenAsync();
+                // Disposed once both workers have stopped, so a pause or close releases the camera.
+                using var session = await Camera.OpenAsync();
 
                 // Signalled only after the sensors and the camera are ready, which is when the
                 // Active transition completes.
@@ -268,6 +269,8 @@ namespace SydeZo.Mobile.Services
                 WorkerThreadsRunning.Reset();
                 WorkerThreadsStopped.Set();
                 StopWorkerThreads = null;
+                // The sensor is shared, so each run removes the handler it added.
+                if (orientation != null) orientation.ReadingChanged -= OrientationSensor_ReadingChanged;
                 orientation?.Stop();
                 KeepScreenOn(false);
             }
@@ -350,7 +353,10 @@ namespace SydeZo.Mobile.Services
             }
             catch (Exception exc)
             {
+                // A failed capture, export or upload closes the session, which also stops the other
+                // worker.
                 FatalError = exc;
+                StateMachine.SetState(WhiteboardSessionState.Closed);
             }
             finally
             {
