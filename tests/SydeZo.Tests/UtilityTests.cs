@@ -10,10 +10,10 @@ public class UtilityTests
 {
     private enum Door { Closed, Open, Locked }
 
-    private static StateMachine<object, Door> Machine(Func<CancellationToken, Task> opening)
+    private static StateMachine<object, Door> Machine(Func<CancellationToken, Task> opening, Func<CancellationToken, Task>? closing = null)
         => new(new object(), Door.Closed,
             new StateTransition<Door>(Door.Closed, Door.Open, opening),
-            new StateTransition<Door>(Door.Open, Door.Closed, allowStartingFromTransition: true),
+            new StateTransition<Door>(Door.Open, Door.Closed, closing ?? (_ => Task.CompletedTask), allowStartingFromTransition: true),
             new StateTransition<Door>(Door.Closed, Door.Locked));
 
     [Fact]
@@ -49,6 +49,34 @@ public class UtilityTests
     }
 
     [Fact]
+    public async Task StateMachineSetStateAsyncEndsWithTheQueuedTransitionOrItsError()
+    {
+        var closing = new TaskCompletionSource();
+        var machine = Machine(token => Task.Delay(Timeout.Infinite, token), _ => closing.Task);
+        machine.SetState(Door.Open);
+
+        var queued = machine.SetStateAsync(Door.Closed);
+        Assert.True(await ServerFixture.EventuallyAsync(() => machine.State == Door.Closed));
+        await Task.Delay(100);
+        Assert.False(queued.IsCompleted);
+        closing.SetResult();
+        await queued.WaitAsync(TimeSpan.FromSeconds(5));
+
+        // A queued state that another caller made invalid fails the caller that asked for it.
+        machine = Machine(token => Task.Delay(Timeout.Infinite, token));
+        machine.SetState(Door.Open);
+        machine.OnStateChange += (_, state, transitioning) => {
+            if (!transitioning) machine.SetState(state == Door.Open ? Door.Closed : Door.Locked);
+        };
+        await Assert.ThrowsAsync<InvalidOperationException>(() => machine.SetStateAsync(Door.Closed).WaitAsync(TimeSpan.FromSeconds(5)));
+
+        // A transition that throws fails its caller and still ends.
+        machine = Machine(async _ => { await Task.Yield(); throw new FormatException(); });
+        await Assert.ThrowsAsync<FormatException>(() => machine.SetStateAsync(Door.Open).WaitAsync(TimeSpan.FromSeconds(5)));
+        Assert.False(machine.IsTransitioning);
+    }
+
+    [Fact]
     public async Task MultiplexerGivesEveryReaderEveryItemAndTheFault()
     {
         var source = new TaskCompletionSource();
@@ -62,8 +90,10 @@ public class UtilityTests
         }
         var early = multiplexer.ToListAsync().AsTask();
         var setting = multiplexer.SetAsync(Items());
-        // Entering the monitor blocks while the source is being read, so the late reader runs apart.
         var late = Task.Run(() => multiplexer.ToListAsync().AsTask());
+        // A reader takes the items read so far while the source is still being read.
+        var streaming = Task.Run(() => AsyncEnumerable.Take(multiplexer, 2).ToListAsync().AsTask());
+        Assert.Equal(new[] { 1, 2 }, await streaming.WaitAsync(TimeSpan.FromSeconds(5)));
         source.SetResult();
         await setting;
 
@@ -111,6 +141,10 @@ public class UtilityTests
         Assert.Equal(5, items.RandomMany(5, Weight).Count(s => s == "a" || s == "b"));
         Assert.Equal(new[] { "a", "b", "c" }, items.RandomUnique().Order());
         Assert.Equal(new[] { "a", "b" }, items.RandomUnique(Weight).Order());
+        // Fractional weights leave no remainder once only zero weights are left.
+        var draws = 0;
+        Assert.Equal(2, new[] { 0.1, 0.2, 0.0 }.RandomUnique(int.MaxValue, w => w, () => draws++ < 10 ? 0.5 : throw new TimeoutException()).Count());
+        Assert.Equal(2, draws);
     }
 
     [Fact]

@@ -20,27 +20,31 @@ public class AsyncEnumerableMultiplexer<T> : IAsyncEnumerable<T>, IEnumerable<T>
     //first processing loop begins, as no new readings are coming with no consumers
     public async Task SetAsync(IAsyncEnumerable<T> values, CancellationToken cancellationToken = default)
     {
-        // The monitor is held for the whole read but released during awaits, which lets readers
-        // wake on each PulseAll.
+        // The monitor is held only around each change, never across an await of the source, so
+        // readers take each item as it arrives.
         using (Monitor.Enter()) {
             if (IsSet) {
                 throw new InvalidOperationException("Cannot call Set() multiple times on AsyncEnumerableMultiplexer");
             }
             // Set before reading so a concurrent second call fails instead of interleaving items.
             IsSet = true;
+        }
 
-            try {
-                await foreach (T value in values.WithCancellation(cancellationToken)) {
+        try {
+            await foreach (T value in values.WithCancellation(cancellationToken)) {
+                using (Monitor.Enter()) {
                     Values.Add(value);
                     Monitor.PulseAll();
                 }
             }
-            catch(Exception ex) {
-                FaultException = ex;
-                throw;
-            }
-            finally {
-                // Marked complete even on fault or cancellation so waiting readers wake and stop.
+        }
+        catch(Exception ex) {
+            FaultException = ex;
+            throw;
+        }
+        finally {
+            // Marked complete even on fault or cancellation so waiting readers wake and stop.
+            using (Monitor.Enter()) {
                 IsComplete = true;
                 Monitor.PulseAll();
             }

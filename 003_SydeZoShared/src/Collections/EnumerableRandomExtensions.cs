@@ -133,7 +133,8 @@ public static class EnumerableRandomExtensions
                     // Leaving the loop right after Remove avoids changing the list during
                     // enumeration.
                     weightedSource.Remove(weightedObject);
-                    totalWeight -= weightedObject.Weight;
+                    // Summed again rather than subtracted, so only zero weights left make exactly 0.
+                    totalWeight = weightedSource.Sum(x => x.Weight);
                     break;
                 }
                 random2 -= weightedObject.Weight;

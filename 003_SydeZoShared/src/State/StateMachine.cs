@@ -52,6 +52,11 @@ public class StateMachine<TParent, TState> where TState : struct, Enum
 
     private CancellationTokenSource? CancelTransition;
 
+    /// <summary>
+    /// The transition that SetState last started or queued; it ends when that transition has run.
+    /// </summary>
+    private Task RequestedTransition = Task.CompletedTask;
+
     public void SetState(TState newState)
         => SetState((_, _) => newState);
 
@@ -86,16 +91,17 @@ public class StateMachine<TParent, TState> where TState : struct, Enum
                 CancelTransition.Cancel();
 
                 // The wait is captured before leaving the lock so the queued SetState runs only
-                // after the current transition's cleanup sets the event.
+                // after the current transition's cleanup sets the event. A queued state that is no
+                // longer valid by then faults the returned task.
                 Task transitionComplete = TransitionComplete.WaitAsync();
 
-                async void WaitThenSetState()
+                async Task WaitThenSetState()
                 {
                     await transitionComplete;
-                    SetState(newState);
+                    await SetStateAsync(newState);
                 }
 
-                WaitThenSetState();
+                RequestedTransition = WaitThenSetState();
                 return true;
             }
             else {
@@ -110,28 +116,30 @@ public class StateMachine<TParent, TState> where TState : struct, Enum
                 CancelTransition = new();
                 CancellationToken cancellationToken = CancelTransition.Token;
 
-                async void RunTransition()
+                // Any other exception from the lambda faults the returned task, after the cleanup.
+                async Task RunTransition()
                 {
                     try {
                         await transition.TransitionLambda(cancellationToken);
                     }
                     catch (OperationCanceledException) { }
+                    finally {
+                        // Cleanup and the completion event happen under the lock so a queued
+                        // SetState cannot start before IsTransitioning is cleared.
+                        lock (StateChangeLock) {
+                            CancelTransition?.Dispose();
+                            CancelTransition = null;
 
-                    // Cleanup and the completion event happen under the lock so a queued SetState
-                    // cannot start before IsTransitioning is cleared.
-                    lock (StateChangeLock) {
-                        CancelTransition?.Dispose();
-                        CancelTransition = null;
+                            IsTransitioning = false;
 
-                        IsTransitioning = false;
+                            TransitionComplete.Set();
 
-                        TransitionComplete.Set();
-
-                        OnStateChangeInternal?.Invoke(Parent, newState, false);
+                            OnStateChangeInternal?.Invoke(Parent, newState, false);
+                        }
                     }
                 }
 
-                RunTransition();
+                RequestedTransition = RunTransition();
                 return true;
             }
         }
@@ -143,8 +151,8 @@ public class StateMachine<TParent, TState> where TState : struct, Enum
         => SetStateAsync((_, _) => newState);
 
     /// <summary>
-    /// Completes when the requested transition finishes, or at once if the state was already the
-    /// target.
+    /// Completes when the requested transition finishes, also when it was queued behind a running
+    /// one, or at once if the state was already the target. It fails with the transition's error.
     /// </summary>
     public Task SetStateAsync(Func<TState, bool, TState> newStateLambda)
     {
@@ -152,7 +160,7 @@ public class StateMachine<TParent, TState> where TState : struct, Enum
             if (!SetState(newStateLambda)) {
                 return Task.CompletedTask;
             }
-            return TransitionComplete.WaitAsync();
+            return RequestedTransition;
         }
     }
 }
