@@ -88,7 +88,8 @@ namespace SydeZo.Mobile.Camera
             catch (Exception ex)
             {
                 // Any failure, including a close reason raised by WaitForStateChange, reaches the
-                // caller as a CameraException with this prefix.
+                // caller as a CameraException with this prefix, after whatever was opened is closed.
+                Dispose();
                 throw new CameraException("Failed to open camera: " + ex.Message, ex);
             }
         }
@@ -101,6 +102,10 @@ namespace SydeZo.Mobile.Camera
                 // auto-resets, each capture consumes one signal, and a second capture waits until
                 // the session is idle again.
                 await CameraReadyEvent.WaitAsync();
+                if (IsClosed)
+                {
+                    throw new CameraException(CloseReason);
+                }
 
                 // Setup a new capture request
                 CaptureRequest.Builder builder = Device.CreateCaptureRequest(CameraTemplate.StillCapture);
@@ -135,6 +140,10 @@ namespace SydeZo.Mobile.Camera
                 while ((image = ImageReader.AcquireNextImage()) == null)
                 {
                     await ImageReadyEvent.WaitAsync();
+                    if (IsClosed)
+                    {
+                        throw new CameraException(CloseReason);
+                    }
                 }
 
                 // Convert the photo into a byte array
@@ -179,6 +188,13 @@ namespace SydeZo.Mobile.Camera
                 Device = null;
             }
 
+            if (ImageReader != null)
+            {
+                ImageReader.Close();
+                ImageReader.Dispose();
+                ImageReader = null;
+            }
+
             BackgroundThread.QuitSafely();
             // This waits at most one second, so a stuck background thread cannot block Close
             // indefinitely.
@@ -188,6 +204,8 @@ namespace SydeZo.Mobile.Camera
             IsClosed = true;
             // Any pending wait wakes up and throws "Close Requested" instead of hanging.
             StateChangeEvent.Set();
+            CameraReadyEvent.Set();
+            ImageReadyEvent.Set();
         }
 
         /// <summary>
@@ -240,13 +258,20 @@ namespace SydeZo.Mobile.Camera
                 Session.CloseReason = "Camera Disconnected";
                 Session.IsClosed = true;
                 Session.StateChangeEvent.Set();
+                // A capture may be waiting for the session or its image instead.
+                Session.CameraReadyEvent.Set();
+                Session.ImageReadyEvent.Set();
             }
 
             public override void OnError(CameraDevice camera, [GeneratedEnum] CameraError error)
             {
+                // Stored so that closing the session closes the device too.
+                Session.Device = camera;
                 Session.CloseReason = $"Camera Error: {error}";
                 Session.IsClosed = true;
                 Session.StateChangeEvent.Set();
+                Session.CameraReadyEvent.Set();
+                Session.ImageReadyEvent.Set();
             }
 
             public override void OnOpened(CameraDevice camera)

@@ -87,6 +87,13 @@ namespace Android.Media
         public static ImageReader NewInstance(int width, int height, Android.Graphics.ImageFormatType format, int maxImages)
             => new(width, height);
 
+        public void Close()
+        {
+            lock (Images) {
+                Images.Clear();
+            }
+        }
+
         public void SetOnImageAvailableListener(IOnImageAvailableListener listener, Handler handler)
             => (Listener, ListenerHandler) = (listener, handler);
 

@@ -43,10 +43,18 @@ public class CameraTests
     {
         Environment.SetEnvironmentVariable("SYDEZO_CAMERA_DIR", Scenes.Folder(("0-rear", 0, 0)));
         var camera = (await CameraFactory.EnumerateCamerasAsync()).Single();
+        // The cameras' background threads, by the names the system gives them; a thread may end
+        // while they are read.
+        int CameraThreads() => Directory.GetDirectories("/proc/self/task").Count(task => {
+            try { return File.ReadAllText(task + "/comm").StartsWith("CameraBackgroun"); }
+            catch (IOException) { return false; }
+        });
+        var threads = CameraThreads();
 
         var error = await Assert.ThrowsAsync<CameraException>(camera.OpenAsync);
 
         Assert.Equal("Failed to open camera: Camera Error: CameraDevice", error.Message);
+        Assert.True(CameraThreads() <= threads);
     }
 
     [Fact]
