@@ -83,13 +83,13 @@ public class SydeZoApiClient : AuthClient
     /// </summary>
     public async Task<ReadOnlyMemory<byte>> EnhanceAsync(ReadOnlyMemory<byte> jpegImage, EnhancerOutput output = EnhancerOutput.Soft)
     {
-        var ah = await (await BuildRequest(HttpMethod.Post)
+        using var response = await BuildRequest(HttpMethod.Post)
             .AddBearerAuth(BearerToken, required: true)
             .AddPath("enhancer", "enhance")
             .AddQueryString("output", output.ToString())
             .AddBinaryContent(jpegImage, "image/jpeg")
-            .SendAsync(HttpCompletionOption.ResponseHeadersRead))
-            .Content.ReadAsStreamAsync();
+            .SendAsync(HttpCompletionOption.ResponseHeadersRead);
+        using var ah = await response.Content.ReadAsStreamAsync();
 
         using MemoryStream ms = new MemoryStream();
         await ah.CopyToAsync(ms);
