@@ -26,24 +26,24 @@ public partial class MainPage : ContentPage
     {
         if (!await Service.CheckVersionAsync())
         {
-            Start1Btn.IsEnabled = false;
-            Start2Btn.IsEnabled = false;
+            StartBtn.IsEnabled = false;
+            NewSessionBtn.IsEnabled = false;
 
             await DisplayAlert("Unsupported Version", "This version of the SydeZo app is no longer supported. Please update to the latest version in the app store.", "OK");
         }
     }
 
-    private void Start1_Clicked(object sender, EventArgs e)
+    private void Start_Clicked(object sender, EventArgs e)
     {
-        StartNewSession(Service.Session);
+        StartOrResumeSession(Service.Session);
     }
 
-    private void Start2_Clicked(object sender, EventArgs e)
+    private void NewSession_Clicked(object sender, EventArgs e)
     {
-        StartNewSession(null);
+        StartOrResumeSession(null);
     }
 
-    private async void StartNewSession(IWhiteboardSession session)
+    private async void StartOrResumeSession(IWhiteboardSession session)
     {
         UpdateControlStates(true);
 
@@ -124,21 +124,21 @@ public partial class MainPage : ContentPage
         // Update active session state
         if (Service.Session == null)
         {
-            Start1Btn.Text = "Share a Whiteboard";
+            StartBtn.Text = "Share a Whiteboard";
 
-            Start2Btn.IsVisible = false;
+            NewSessionBtn.IsVisible = false;
         }
         else
         {
-            Start1Btn.Text = "Resume Sharing";
+            StartBtn.Text = "Resume Sharing";
 
-            Start2Btn.Text = "Start a New Session";
-            Start2Btn.IsVisible = true;
+            NewSessionBtn.Text = "Start a New Session";
+            NewSessionBtn.IsVisible = true;
         }
 
         // Update button/activity indicator enabled state
-        Start1Btn.IsEnabled = !active;
-        Start2Btn.IsEnabled = !active;
+        StartBtn.IsEnabled = !active;
+        NewSessionBtn.IsEnabled = !active;
         ActivityIcon.IsRunning = active;
     }
 
