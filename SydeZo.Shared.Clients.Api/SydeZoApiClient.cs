@@ -89,10 +89,10 @@ public class SydeZoApiClient : AuthClient
             .AddQueryString("output", output.ToString())
             .AddBinaryContent(jpegImage, "image/jpeg")
             .SendAsync(HttpCompletionOption.ResponseHeadersRead);
-        using var ah = await response.Content.ReadAsStreamAsync();
+        using var responseStream = await response.Content.ReadAsStreamAsync();
 
         using MemoryStream ms = new MemoryStream();
-        await ah.CopyToAsync(ms);
+        await responseStream.CopyToAsync(ms);
         return ms.ToArray();
     }
 

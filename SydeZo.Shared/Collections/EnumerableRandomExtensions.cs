@@ -117,14 +117,14 @@ public static class EnumerableRandomExtensions
             if (random < 0 || random >= 1) throw new ArgumentOutOfRangeException(nameof(getRandom), $"Invalid random value {random}");
 
             // Scales the draw onto the cumulative weights. With weights 1, 3 and random 0.5,
-            // random2 is 2, which passes the first item (2 minus 1 is 1) and picks the second.
-            double random2 = totalWeight * random;
+            // scaledRandom is 2, which passes the first item (2 minus 1 is 1) and picks the second.
+            double scaledRandom = totalWeight * random;
             // A zero draw becomes the smallest positive value so the first item with weight above
             // 0 is chosen, never a zero-weight one.
-            if (random2 == 0) random2 = double.Epsilon;
+            if (scaledRandom == 0) scaledRandom = double.Epsilon;
 
             foreach (WeightedObject<TSource> weightedObject in weightedSource) {
-                if (weightedObject.Weight > 0 && random2 <= weightedObject.Weight) {
+                if (weightedObject.Weight > 0 && scaledRandom <= weightedObject.Weight) {
                     pickedValues.Add(weightedObject.Value);
                     if (allowRepetition) {
                         break;
@@ -137,7 +137,7 @@ public static class EnumerableRandomExtensions
                     totalWeight = weightedSource.Sum(x => x.Weight);
                     break;
                 }
-                random2 -= weightedObject.Weight;
+                scaledRandom -= weightedObject.Weight;
             }
         }
         return pickedValues;
