@@ -306,9 +306,7 @@ namespace SydeZo.Mobile.Services
                     headers.Add("OrientationW", LatestOrientationSample.W.ToString("F5"));
 
 
-                    var settings= new CaptureSettings(quality);
-
-                    var frame = await session.CaptureAsync(settings);
+                    var frame = await session.CaptureAsync(new CaptureSettings(quality));
                     // At normal rate the lock covers only the capture, so one worker can upload
                     // while the other captures.
                     if (!Settings.DecreasedFrameRateEnabled)

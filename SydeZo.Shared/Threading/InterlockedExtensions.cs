@@ -27,7 +27,7 @@ public static class InterlockedExtensions
     /// <param name="value">The number to add to the location</param>
     public static bool TryAddWithLimit(ref long location, long value, long limit)
     {
-        long currentValue, newValue, compareResult;
+        long currentValue, newValue;
         do
         {
             // Read and add are retried together so a concurrent add can never push the total past
@@ -37,7 +37,7 @@ public static class InterlockedExtensions
             // Returns false without writing, so a failed attempt leaves location unchanged.
             if (newValue > limit)
                 return false;
-        } while ((compareResult = Interlocked.CompareExchange(ref location, newValue, currentValue)) != currentValue);
+        } while (Interlocked.CompareExchange(ref location, newValue, currentValue) != currentValue);
         return true;
     }
 
